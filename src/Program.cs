@@ -124,9 +124,9 @@ namespace MusicNowPlaying
                 lock (_connectedClients) {
                     foreach (var client in _connectedClients) {
                         try {
-                            // The close handshake is awaited synchronously so the close frame goes
-                            // out before the process ends.
-                            if (client.State == WebSocketState.Open) client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Server shutting down", CancellationToken.None).GetAwaiter().GetResult();
+                            // The close frame is sent synchronously so it goes out before the process
+                            // ends. The client's reply is not awaited: HandleClient needs this lock to end.
+                            if (client.State == WebSocketState.Open) client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Server shutting down", CancellationToken.None).GetAwaiter().GetResult();
                             client.Dispose();
                         } catch {}
                     }
@@ -148,7 +148,7 @@ namespace MusicNowPlaying
             Label lbl = new Label() { Text = _currentSongInfo.Replace("\n", "\n\n"), AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12, FontStyle.Bold), Padding = new Padding(20) };
             popup.Controls.Add(lbl);
             Button btn = new Button() { Text = "OK", Width = 80, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(255, 42, 77), ForeColor = Color.White, Cursor = Cursors.Hand };
-            btn.FlatAppearance.BorderSize = 0; btn.Location = new Point(150, 100); btn.Click += (s, e) => popup.Close(); popup.Controls.Add(btn);
+            btn.FlatAppearance.BorderSize = 0; btn.Location = new Point(150, 100); btn.Click += (s, e) => popup.Close(); popup.Controls.Add(btn); btn.BringToFront();
             popup.ShowDialog();
         }
 
@@ -159,7 +159,7 @@ namespace MusicNowPlaying
             Label info = new Label() { Text = "Version 1.9.1\n\nReads what's playing on your PC and sends it\nto your OBS stream widget in real time.\n\nWorks with Spotify, YouTube, Windows Media Player, and more.\n\ndrasato.com/tools/music-widget-settings/", AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9), Padding = new Padding(20) };
             Button ok = new Button() { Text = "OK", Width = 80, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(255, 42, 77), ForeColor = Color.White, Cursor = Cursors.Hand };
             ok.FlatAppearance.BorderSize = 0; ok.Location = new Point(160, 170); ok.Click += (s, e) => about.Close();
-            about.Controls.Add(title); about.Controls.Add(info); about.Controls.Add(ok);
+            about.Controls.Add(title); about.Controls.Add(info); about.Controls.Add(ok); ok.BringToFront();
             about.ShowDialog();
         }
 
@@ -187,7 +187,7 @@ namespace MusicNowPlaying
         private static async void OnMediaPropertiesChanged(GlobalSystemMediaTransportControlsSession sender, MediaPropertiesChangedEventArgs args) { await UpdateMediaInfo(sender); }
         private static async void OnPlaybackInfoChanged(GlobalSystemMediaTransportControlsSession sender, PlaybackInfoChangedEventArgs args) { await UpdateMediaInfo(sender); }
 
-        private static async Task UpdateMediaInfo(GlobalSystemMediaTransportControlsSession session)
+        private static async Task UpdateMediaInfo(GlobalSystemMediaTransportControlsSession session, bool force = false)
         {
             try
             {
@@ -216,8 +216,8 @@ namespace MusicNowPlaying
 
                 // Only changes from the last sent values are broadcast, so repeated WinRT events
                 // for the same track send nothing. Album art is compared as the full Base64
-                // string, so a cover change alone triggers a send.
-                if (title != _lastTitle || artist != _lastArtist || albumArtBase64 != _lastAlbumArtBase64 || isPlaying != _lastIsPlaying)
+                // string, so a cover change alone triggers a send. A forced update always sends.
+                if (force || title != _lastTitle || artist != _lastArtist || albumArtBase64 != _lastAlbumArtBase64 || isPlaying != _lastIsPlaying)
                 {
                     _lastTitle = title; _lastArtist = artist; _lastAlbumArtBase64 = albumArtBase64; _lastIsPlaying = isPlaying;
                     _currentSongInfo = $"{artist} - {title}";
@@ -228,7 +228,7 @@ namespace MusicNowPlaying
             catch (Exception) { }
         }
 
-        static async void ForceSendUpdate() { if (_currentSession != null) await UpdateMediaInfo(_currentSession); }
+        static async void ForceSendUpdate() { if (_currentSession != null) await UpdateMediaInfo(_currentSession, true); }
 
         static async void StartWebSocketServer()
         {
@@ -251,9 +251,8 @@ namespace MusicNowPlaying
                         if (ctx.Request.IsWebSocketRequest) {
                             var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
                             lock (_connectedClients) { _connectedClients.Add(ws); }
-                            // This re-reads the session, but UpdateMediaInfo broadcasts only when
-                            // something differs from the last sent values. If the song is
-                            // unchanged, nothing is sent to the new client here.
+                            // This re-reads the session and sends the current song, so the new
+                            // client has it at once.
                             ForceSendUpdate();
                             _ = HandleClient(ws);
                         }

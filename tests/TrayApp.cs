@@ -41,6 +41,7 @@ sealed class TrayApp : IDisposable
         using var process = Start(file, args);
         if (input != null) process.StandardInput.Write(input);
         process.StandardInput.Close();
+        // xclip stays behind to hold what it was given, and keeps the pipe open: its output is not waited for long.
         var output = process.StandardOutput.ReadToEndAsync();
         process.WaitForExit(5000);
         return output.Wait(1000) ? output.Result.TrimEnd('\n') : "";

@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Storage.Streams;
 
@@ -73,7 +74,15 @@ namespace Windows.Media.Control
         public event Action<GlobalSystemMediaTransportControlsSession, MediaPropertiesChangedEventArgs> MediaPropertiesChanged;
         public event Action<GlobalSystemMediaTransportControlsSession, PlaybackInfoChangedEventArgs> PlaybackInfoChanged;
 
-        public Task<GlobalSystemMediaTransportControlsSessionMediaProperties> TryGetMediaPropertiesAsync() => Task.Run(() => Properties);
+        // WinRT answers from another process, so the caller runs on before the result comes. On the UI thread the
+        // result comes through the message loop: Main shows "Waiting for music" before the song. Elsewhere it comes
+        // from the thread pool.
+        public Task<GlobalSystemMediaTransportControlsSessionMediaProperties> TryGetMediaPropertiesAsync()
+        {
+            var context = SynchronizationContext.Current; if (context == null) return Task.Run(() => Properties);
+            var properties = new TaskCompletionSource<GlobalSystemMediaTransportControlsSessionMediaProperties>(); context.Post(_ => properties.SetResult(Properties), null); return properties.Task;
+        }
+
         public GlobalSystemMediaTransportControlsSessionPlaybackInfo GetPlaybackInfo() => new GlobalSystemMediaTransportControlsSessionPlaybackInfo { PlaybackStatus = Status };
 
         internal void Update(GlobalSystemMediaTransportControlsSessionMediaProperties properties, GlobalSystemMediaTransportControlsSessionPlaybackStatus status)

@@ -96,8 +96,7 @@ public class JobTests
         using var app = new TrayApp(SongA);
         app.Menu(TrayApp.ShowSong);
         Assert.True(TrayApp.WaitFor(() => app.Window("Now Playing") != "" && app.Window("^Band - Song A$") != ""));
-        app.Click(512, 410);
-        Assert.True(TrayApp.WaitFor(() => app.Window("Now Playing") == ""));
+        Assert.True(app.ClickUntilGone(512, 410, "Now Playing"));
     }
 
     [Fact]
@@ -124,8 +123,7 @@ public class JobTests
         using var app = new TrayApp(SongA);
         app.Menu(TrayApp.About);
         Assert.True(TrayApp.WaitFor(() => app.Window("^About") != ""));
-        app.Click(512, 445);
-        Assert.True(TrayApp.WaitFor(() => app.Window("^About") == ""));
+        Assert.True(app.ClickUntilGone(512, 445, "^About"));
     }
 
     [Fact]
@@ -138,7 +136,7 @@ public class JobTests
         Assert.Equal("Server shutting down", await TrayApp.Receive(ws, "none"));
         Assert.True(app.App.WaitForExit(10000));
         Assert.Equal(0, app.App.ExitCode);
-        Assert.False(app.Docked);
+        Assert.True(TrayApp.WaitFor(() => !app.Docked));
     }
 
     [Fact]
@@ -155,7 +153,7 @@ public class JobTests
         using var app = new TrayApp(SongA);
         using var second = app.Start("mono", TrayApp.Exe);
         Assert.True(TrayApp.WaitFor(() => app.Window("Port In Use") != ""));
-        app.Click(512, 401);
+        Assert.True(app.ClickUntilGone(512, 401, "Port In Use"));
         Assert.True(second.WaitForExit(10000));
         Assert.False(app.App.HasExited);
     }

@@ -21,7 +21,8 @@ sealed class TrayApp : IDisposable
         if (song != null) Write(song);
         File.WriteAllText(Path.Combine(Folder, "browser"), "#!/bin/sh\necho \"$1\" > \"$(dirname \"$0\")/url\"\n");
         File.SetUnixFileMode(Path.Combine(Folder, "browser"), (UnixFileMode)0b111_101_101);
-        _xvfb = Start("Xvfb", "-displayfd 1 -screen 0 1024x768x24");
+        // Without -noreset the server resets when its last client leaves, and turns trayer away if it connects just then.
+        _xvfb = Start("Xvfb", "-displayfd 1 -noreset -screen 0 1024x768x24");
         _display = ":" + _xvfb.StandardOutput.ReadLine();
         _trayer = Start("trayer", "--edge top --align right --widthtype pixel --width 100 --height 24");
         WaitFor(() => Windows().Contains("\"panel\""));
@@ -55,7 +56,10 @@ sealed class TrayApp : IDisposable
     public bool Listening { get { try { using var tcp = new TcpClient("127.0.0.1", 8088); return true; } catch (SocketException) { return false; } } }
     public string Window(string name) => Run("xdotool", $"search --name \"{name}\"");
     public void Click(int x, int y, int button = 1) => Run("xdotool", $"mousemove {x} {y} click {button}");
-    public void Menu(int item, int button = 3) { Click(1011, 12, button); Thread.Sleep(700); Click(850, item); }
+    // A dialog can show before its button takes clicks, so the click is repeated until the dialog is gone.
+    public bool ClickUntilGone(int x, int y, string dialog) => WaitFor(() => { Click(x, y); Thread.Sleep(300); return Window(dialog) == ""; });
+    // The menu's window is 286x174 once it has been shown.
+    public void Menu(int item, int button = 3) { Click(1011, 12, button); WaitFor(() => Windows().Contains("286x174+")); Thread.Sleep(300); Click(850, item); }
 
     public static bool WaitFor(Func<bool> done, int seconds = 10)
     {

@@ -26,9 +26,10 @@ namespace MusicNowPlaying
         private static bool _lastIsPlaying = false;
         private static string _currentSongInfo = "No music playing";
         private static List<WebSocket> _connectedClients = new List<WebSocket>();
+        private static SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         [STAThread]
-        static async Task Main(string[] args)
+        static void Main(string[] args)
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -74,7 +75,9 @@ namespace MusicNowPlaying
             try
             {
                 var sessionTask = GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
-                _sessionManager = await sessionTask;
+                // Main waits here rather than awaiting: the menu has installed the forms context, and an
+                // await would post the rest of Main to this thread, which no message loop pumps yet.
+                _sessionManager = sessionTask.GetAwaiter().GetResult();
                 // Without a session manager no media data can be read, so Main returns before the
                 // message loop starts.
                 if (_sessionManager == null) { UpdateTrayTooltip("ERROR: Could not access Windows Media Session"); return; }
@@ -272,7 +275,7 @@ namespace MusicNowPlaying
             try { while (ws.State == WebSocketState.Open && !_serverCts.Token.IsCancellationRequested) {
                 var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close) await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-            } } catch { } finally { lock (_connectedClients) { _connectedClients.Remove(ws); } }
+            } } catch { } finally { lock (_connectedClients) { _connectedClients.Remove(ws); } ws.Dispose(); }
         }
 
         static async void BroadcastToAll(string message)
@@ -281,7 +284,11 @@ namespace MusicNowPlaying
             // Sends go to a snapshot taken under the lock. This keeps the lock from being held
             // across awaits, and lets HandleClient remove clients while the loop runs.
             List<WebSocket> clientsCopy; lock (_connectedClients) clientsCopy = new List<WebSocket>(_connectedClients);
-            foreach (var client in clientsCopy) { try { if (client.State == WebSocketState.Open) await client.SendAsync(segment, WebSocketMessageType.Text, true, CancellationToken.None); } catch {} }
+            // One broadcast sends at a time, in the order they came: a WebSocket takes only one SendAsync at
+            // once, and an overlapping one would throw and its message would be lost.
+            await _sendLock.WaitAsync();
+            try { foreach (var client in clientsCopy) { try { if (client.State == WebSocketState.Open) await client.SendAsync(segment, WebSocketMessageType.Text, true, CancellationToken.None); } catch {} } }
+            finally { _sendLock.Release(); }
         }
     }
 }

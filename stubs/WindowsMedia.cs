@@ -33,12 +33,12 @@ namespace Windows.Media.Control
         private GlobalSystemMediaTransportControlsSession _session;
         public event Action<GlobalSystemMediaTransportControlsSessionManager, SessionsChangedEventArgs> SessionsChanged;
 
-        // The task has already completed: Main awaits it before Application.Run pumps messages.
+        // As on Windows, the manager comes from another thread, after the caller has run on.
         public static Task<GlobalSystemMediaTransportControlsSessionManager> RequestAsync()
         {
             var manager = new GlobalSystemMediaTransportControlsSessionManager(); manager.Poll();
             _ = Task.Run(async () => { while (true) { await Task.Delay(500); manager.Poll(); } });
-            return Task.FromResult(manager);
+            return Task.Run(() => manager);
         }
 
         public GlobalSystemMediaTransportControlsSession GetCurrentSession() => _session;

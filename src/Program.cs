@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Net;
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;

@@ -96,7 +96,7 @@ namespace MusicNowPlaying
                 // Application.Exit.
                 Application.Run();
             }
-            catch (Exception ex) { UpdateTrayTooltip("ERROR: Could not start bridge"); }
+            catch (Exception) { UpdateTrayTooltip("ERROR: Could not start bridge"); }
         }
 
         private static void ShutdownApplication()

@@ -237,7 +237,7 @@ namespace MusicNowPlaying
             _serverCts = new CancellationTokenSource(); _httpListener = new HttpListener();
             // The listener binds only to the loopback address on port 8088, which is the only
             // address clients can connect on.
-            _httpListener.Prefixes.Add($"http://127.0.0.1:8088/");
+            _httpListener.Prefixes.Add("http://127.0.0.1:8088/");
             try { _httpListener.Start(); }
             catch (HttpListenerException ex) when (ex.ErrorCode == 32)
             {

@@ -73,10 +73,9 @@ namespace MusicNowPlaying
 
             try
             {
-                var sessionTask = GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
                 // Main waits here rather than awaiting: the menu has installed the forms context, and an
                 // await would post the rest of Main to this thread, which no message loop pumps yet.
-                _sessionManager = sessionTask.GetAwaiter().GetResult();
+                _sessionManager = GlobalSystemMediaTransportControlsSessionManager.RequestAsync().GetAwaiter().GetResult();
                 // Without a session manager no media data can be read, so Main returns before the
                 // message loop starts.
                 if (_sessionManager == null) { UpdateTrayTooltip("ERROR: Could not access Windows Media Session"); return; }
